@@ -17,10 +17,7 @@ namespace Vasily
             var fill = typeof(VasilyHandler).GetMethod(nameof(Fill), BindingFlags.NonPublic | BindingFlags.Static);
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                Type[] types;
-                try { types = assembly.GetTypes(); }
-                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (var type in types)
+                foreach (var type in assembly.GetTypes())
                 {
                     if (type.IsClass && !type.ContainsGenericParameters && type.GetInterface(interfaceName) != null)
                     {
