@@ -5,8 +5,8 @@ namespace Mellivora
 {
     /// <summary>
     /// Extension methods that fill a command from a parameter object, run it and map or return the
-    /// results. Readers close the connection through CloseConnection, and the non-query and scalar
-    /// helpers close it in finally.
+    /// results. A connection that a method opened is closed by its readers through CloseConnection,
+    /// or in finally by the non-query and scalar helpers; one the caller opened is left open.
     /// </summary>
     public static class DbConnectionByInstanceExtension {
 
@@ -27,18 +27,19 @@ namespace Mellivora
             // Taken before opening so the finally block knows whether this method opened the
             // connection.
             var isClosed = connection.State == ConnectionState.Closed;
+            var behavior = CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (isClosed ? CommandBehavior.CloseConnection : CommandBehavior.Default);
             try
             {
                 if (isClosed) connection.Open();
                 for (int i = 0; i < length; i++)
                 {
                     GetCommand(ref command, values[i]);
-                    // The previous pass disposed its reader, and that closed the connection, so
-                    // every pass after the first must reopen it here.
+                    // When this method opened the connection, the previous pass disposed its reader
+                    // and that closed it, so every pass after the first must reopen it here.
                     if (connection.State == ConnectionState.Closed) connection.Open();
-                    // CloseConnection makes disposing this reader also close the connection, even
-                    // when the caller opened it, so the connection ends closed after every pass.
-                    reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);
+                    // CloseConnection makes disposing this reader also close the connection when
+                    // this method opened it; a connection the caller opened stays open.
+                    reader = command.ExecuteReader(behavior);
                     // From here the reader owns closing the connection, so the finally block must
                     // not close it a second time.
                     isClosed = false;
@@ -100,7 +101,7 @@ namespace Mellivora
             try
             {
                 if (isClosed) connection.Open();
-                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);
+                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (isClosed ? CommandBehavior.CloseConnection : CommandBehavior.Default));
                 isClosed = false;
                 GetInstance = SqlDynamicCache.GetReaderDelegate<T>(reader, commandText);
                 // FieldCount only sets the starting capacity, not a row count: a reader with 3
@@ -149,7 +150,7 @@ namespace Mellivora
             try
             {
                 if (isClosed) connection.Open();
-                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);
+                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (isClosed ? CommandBehavior.CloseConnection : CommandBehavior.Default));
                 isClosed = false;
                 GetInstance = SqlDynamicCache.GetReaderDelegate<T>(reader, commandText);
                 // Only the first row is mapped, and any further rows are dropped when the reader
@@ -195,6 +196,7 @@ namespace Mellivora
             SqlDelegate<T>.GetReaderInstance GetInstance = null;
             var GetCommand = SqlDynamicCache.GetInstancecommandDelegate<T>(commandText, values[0]);
             var isClosed = connection.State == ConnectionState.Closed;
+            var behavior = CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (isClosed ? CommandBehavior.CloseConnection : CommandBehavior.Default);
             IDataReader reader = null;
             try
             {
@@ -203,7 +205,7 @@ namespace Mellivora
                 {
                     GetCommand(ref command, values[i]);
                     if (connection.State == ConnectionState.Closed) connection.Open();
-                    reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);
+                    reader = command.ExecuteReader(behavior);
                     isClosed = false;
                     if (GetInstance == null)
                     {
@@ -255,7 +257,7 @@ namespace Mellivora
             try
             {
                 if (isClosed) connection.Open();
-                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);
+                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (isClosed ? CommandBehavior.CloseConnection : CommandBehavior.Default));
                 isClosed = false;
                 GetInstance = SqlDynamicCache.GetReaderDelegate<T>(reader, commandText, startField, length);
                 while (reader.Read())
@@ -303,7 +305,7 @@ namespace Mellivora
             try
             {
                 if (isClosed) connection.Open();
-                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);
+                reader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (isClosed ? CommandBehavior.CloseConnection : CommandBehavior.Default));
                 isClosed = false;
                 GetInstance = SqlDynamicCache.GetReaderDelegate<T>(reader, commandText, startField, length);
                 if (reader.Read())
@@ -367,7 +369,7 @@ namespace Mellivora
             finally
             {
                 //执行完，关闭数据库
-                connection.Close();
+                if (isClosed) connection.Close();
                 //释放资源
                 if (command != null) command.Dispose();
             }
@@ -382,8 +384,7 @@ namespace Mellivora
             var command = connection.CreateCommand();
             GetGeneric(ref command, value);
             var isClosed = connection.State == ConnectionState.Closed;
-            // The finally block closes the connection whatever its state was on entry, so it
-            // always ends closed, even when the caller opened it.
+            // The finally block closes the connection only when this method opened it.
             try
             {
                 if (isClosed) connection.Open();
@@ -392,7 +393,7 @@ namespace Mellivora
             finally
             {
                 //执行完，关闭数据库
-                connection.Close();
+                if (isClosed) connection.Close();
                 //释放资源
                 if (command != null) command.Dispose();
             }
@@ -422,7 +423,7 @@ namespace Mellivora
             finally
             {
                 //执行完，关闭数据库
-                connection.Close();
+                if (isClosed) connection.Close();
                 //释放资源
                 if (command != null) command.Dispose();
             }
@@ -448,7 +449,7 @@ namespace Mellivora
             finally
             {
                 //执行完，关闭数据库
-                connection.Close();
+                if (isClosed) connection.Close();
                 //释放资源
                 if (command != null) command.Dispose();
             }
@@ -472,18 +473,17 @@ namespace Mellivora
                 for (int i = 0; i < length; i++)
                 {
                     GetGeneric(ref command, values[i]);
-                    // A null result from an empty result set throws when R is a value type, and
-                    // DBNull.Value fails the cast unless R is object. For example, R = int with no
-                    // rows returned throws here.
-                    list.Add((R)command.ExecuteScalar());
-                    command.Dispose();
+                    // A null result from an empty result set and DBNull.Value become default(R), and
+                    // other results are converted to R. For example, R = int with no rows returned
+                    // adds 0 here.
+                    list.Add(SqlDynamicCache.ConvertScalar<R>(command.ExecuteScalar()));
                 }
                 return list;
             }
             finally
             {
                 //执行完，关闭数据库
-                connection.Close();
+                if (isClosed) connection.Close();
                 //释放资源
                 if (command != null) command.Dispose();
             }
@@ -500,14 +500,14 @@ namespace Mellivora
             try
             {
                 if (isClosed) connection.Open();
-                // The same cast rules as the multi-value overload apply: a null or DBNull result
-                // fails unless R can hold it.
-                return (R)command.ExecuteScalar();
+                // The same conversion rules as the multi-value overload apply: a null or DBNull
+                // result gives default(R).
+                return SqlDynamicCache.ConvertScalar<R>(command.ExecuteScalar());
             }
             finally
             {
                 //执行完，关闭数据库
-                connection.Close();
+                if (isClosed) connection.Close();
                 //释放资源
                 if (command != null) command.Dispose();
             }

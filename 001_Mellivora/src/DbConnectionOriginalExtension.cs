@@ -30,7 +30,7 @@ namespace Mellivora
                 {
                     connection.Open();
                 }
-                dataReader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);//关闭连接
+                dataReader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (needClose ? CommandBehavior.CloseConnection : CommandBehavior.Default));//本方法打开的连接由reader关闭
                 needClose = false;//已托管给dataReader，不需要手动关闭
                 getResult = SqlDynamicCache.GetReaderDelegate<T>(dataReader, commandText);
                 tList = new List<T>(dataReader.FieldCount);
@@ -93,7 +93,7 @@ namespace Mellivora
                 {
                     connection.Open();
                 }
-                dataReader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | CommandBehavior.CloseConnection);//关闭连接
+                dataReader = command.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (needClose ? CommandBehavior.CloseConnection : CommandBehavior.Default));//本方法打开的连接由reader关闭
                 needClose = false;//已托管给dataReader，不需要手动关闭
                 getResult = SqlDynamicCache.GetReaderDelegate<T>(dataReader, commandText, startField, length);
                 tList = new List<T>(dataReader.FieldCount);
@@ -208,7 +208,7 @@ namespace Mellivora
                 {
                     connection.Open();
                 }
-                return (T)command.ExecuteScalar();
+                return SqlDynamicCache.ConvertScalar<T>(command.ExecuteScalar());
             }
             finally
             {

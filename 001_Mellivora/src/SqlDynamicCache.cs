@@ -101,6 +101,14 @@ namespace Mellivora
             return (MemberInfo)type.GetField(name, flags) ?? type.GetProperty(name, flags);
         }
 
+        /// <summary>
+        /// 把标量结果转为T：无行或数据库NULL时为default(T)
+        /// </summary>
+        internal static T ConvertScalar<T>(object value)
+        {
+            return value == null || value is DBNull ? default(T) : (T)Convert(value, typeof(T));
+        }
+
         private static object Convert(object value, Type type)
         {
             type = Nullable.GetUnderlyingType(type) ?? type;

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using Microsoft.Data.Sqlite;
@@ -26,7 +27,7 @@ namespace Mellivora.Test
     }
 
     /// <summary>
-    /// Each test gets a new SQLite file database, because the extension methods close the connection after each call.
+    /// Each test gets a new SQLite file database, because the extension methods close a connection that they opened after each call.
     /// </summary>
     public class ExtensionTest : IDisposable
     {
@@ -70,6 +71,9 @@ namespace Mellivora.Test
         {
             Assert.Equal(2L, connection.ExecuteScalar("SELECT COUNT(*) FROM [student]"));
             Assert.Equal(30L, connection.ExecuteScalar<long>("SELECT SUM([Age]) FROM [student]"));
+            Assert.Equal(2, connection.ExecuteScalar<int>("SELECT COUNT(*) FROM [student]"));
+            Assert.Equal(0, connection.ExecuteScalar<int>("SELECT [Age] FROM [student] WHERE [ID]=0"));
+            Assert.Null(connection.ExecuteScalar<string>("SELECT NULL"));
             Assert.Equal(2, connection.ExecuteNonQuery("DELETE FROM [student]"));
         }
 
@@ -119,8 +123,40 @@ namespace Mellivora.Test
             Assert.Equal(20L, connection.ExecuteScalar_ByInstance<long, Student>(sql, new Student { Name = "b" }));
             var values = new[] { new Student { Name = "b" }, new Student { Name = "z" }, new Student { Name = "a" } };
             Assert.Equal(new object[] { 20L, null, 10L }, connection.ExecuteMultiScalar_ByInstance(sql, values));
+            Assert.Equal(new[] { 20, 0, 10 }, connection.ExecuteMultiScalar_ByInstance<int, Student>(sql, values));
+            Assert.Equal(0, connection.ExecuteScalar_ByInstance<int, Student>(sql, new Student { Name = "z" }));
             var counts = new[] { new Student { Name = "b" }, new Student { Name = "z" } };
             Assert.Equal(new[] { 1L, 0L }, connection.ExecuteMultiScalar_ByInstance<long, Student>(Sql<Student>.CheckRepeate, counts));
+        }
+
+        [Fact]
+        public void OpenConnection_IsLeftOpen()
+        {
+            connection.Open();
+            var sql = Columns + " WHERE [Name]=@Name";
+            var a = new Student { Name = "a" };
+            var calls = new Action[]
+            {
+                () => connection.GetCollection<Student>(Columns),
+                () => connection.GetCollection<Student>(Columns, 1, 1),
+                () => connection.GetCollection_ByInstance<Student>(sql, a),
+                () => connection.GetCollection_ByInstance<Student>(sql, a, 1, 1),
+                () => connection.GetSingle_ByInstance<Student>(sql, a),
+                () => connection.GetSingle_ByInstance<Student>(sql, a, 1, 1),
+                () => connection.GetMultiCollection_ByInstance<Student>(sql, new object[] { a, a }),
+                () => connection.GetMultiCollection_ByInstance<Student>(sql, new object[] { a, a }, 1, 1),
+                () => connection.Modify(connection.Get<Student>().First()),
+                () => connection.ExecuteMultiNonQuery_ByInstance(sql, new[] { a }),
+                () => connection.ExecuteScalar_ByInstance(sql, a),
+                () => connection.ExecuteScalar_ByInstance<long, Student>(sql, a),
+                () => connection.ExecuteMultiScalar_ByInstance(sql, new[] { a }),
+                () => connection.ExecuteMultiScalar_ByInstance<long, Student>(sql, new[] { a }),
+            };
+            foreach (var call in calls)
+            {
+                call();
+                Assert.Equal(ConnectionState.Open, connection.State);
+            }
         }
 
         [Fact]
