@@ -20,7 +20,7 @@ namespace Mellivora
             // The command filler is built from the first element, so values must hold at least one
             // item; an empty array throws here. Every element is expected to have that element's
             // shape.
-            var GetCommand = SqlDynamicCache.GetInstancecommandDelegate<T>(commandText, values[0]);
+            var GetCommand = SqlDynamicCache.GetInstanceCommandDelegate<T>(commandText, values[0]);
             var length = values.Length;
             var command = connection.CreateCommand();
             IDataReader reader = null;
@@ -91,7 +91,7 @@ namespace Mellivora
             //创建命令
             List<T> list = null;
             SqlDelegate<T>.GetReaderInstance GetInstance = null;
-            var GetCommand = SqlDynamicCache.GetInstancecommandDelegate<T>(commandText, value);
+            var GetCommand = SqlDynamicCache.GetInstanceCommandDelegate<T>(commandText, value);
             var command = connection.CreateCommand();
             // The command is filled before the connection is opened, because only running it needs
             // an open connection.
@@ -142,7 +142,7 @@ namespace Mellivora
             //创建命令
             T result = default(T);
             SqlDelegate<T>.GetReaderInstance GetInstance = null;
-            var GetCommand = SqlDynamicCache.GetInstancecommandDelegate<T>(commandText, value);
+            var GetCommand = SqlDynamicCache.GetInstanceCommandDelegate<T>(commandText, value);
             var command = connection.CreateCommand();
             GetCommand(ref command, value);
             IDataReader reader = null;
@@ -194,7 +194,7 @@ namespace Mellivora
             var count = values.Length;
             var command = connection.CreateCommand();
             SqlDelegate<T>.GetReaderInstance GetInstance = null;
-            var GetCommand = SqlDynamicCache.GetInstancecommandDelegate<T>(commandText, values[0]);
+            var GetCommand = SqlDynamicCache.GetInstanceCommandDelegate<T>(commandText, values[0]);
             var isClosed = connection.State == ConnectionState.Closed;
             var behavior = CommandBehavior.SingleResult | CommandBehavior.SequentialAccess | (isClosed ? CommandBehavior.CloseConnection : CommandBehavior.Default);
             IDataReader reader = null;
@@ -251,7 +251,7 @@ namespace Mellivora
             var list = new List<T>();
             var isClosed = connection.State == ConnectionState.Closed;
             SqlDelegate<T>.GetReaderInstance GetInstance = null;
-            var GetCommand = SqlDynamicCache.GetInstancecommandDelegate<T>(commandText, value);
+            var GetCommand = SqlDynamicCache.GetInstanceCommandDelegate<T>(commandText, value);
             var command = connection.CreateCommand();
             GetCommand(ref command, value);
             try
@@ -298,7 +298,7 @@ namespace Mellivora
             T result = default(T);
             IDataReader reader = null;
             SqlDelegate<T>.GetReaderInstance GetInstance = null;
-            var GetCommand = SqlDynamicCache.GetInstancecommandDelegate<T>(commandText, value);
+            var GetCommand = SqlDynamicCache.GetInstanceCommandDelegate<T>(commandText, value);
             var command = connection.CreateCommand();
             GetCommand(ref command, value);
             var isClosed = connection.State == ConnectionState.Closed;
@@ -343,7 +343,7 @@ namespace Mellivora
             //创建命令
             var list = new List<T>();
             var GetGeneric = SqlDynamicCache
-                .GetcommandGenericDelegate<T>(commandText, values[0]);
+                .GetCommandGenericDelegate<T>(commandText, values[0]);
             var length = values.Length;
             var command = connection.CreateCommand();
             var isClosed = connection.State == ConnectionState.Closed;
@@ -380,7 +380,7 @@ namespace Mellivora
         public static int ExecuteNonQuery_ByInstance<T>(this IDbConnection connection
             , string commandText, T value)
         {
-            var GetGeneric = SqlDynamicCache.GetcommandGenericDelegate<T>(commandText, value);
+            var GetGeneric = SqlDynamicCache.GetCommandGenericDelegate<T>(commandText, value);
             var command = connection.CreateCommand();
             GetGeneric(ref command, value);
             var isClosed = connection.State == ConnectionState.Closed;
@@ -404,7 +404,7 @@ namespace Mellivora
         {
             //创建命令
             var list = new List<object>();
-            var GetGeneric = SqlDynamicCache.GetcommandGenericDelegate<T>(commandText, values[0]);
+            var GetGeneric = SqlDynamicCache.GetCommandGenericDelegate<T>(commandText, values[0]);
             var command = connection.CreateCommand();
             var length = values.Length;
             var isClosed = connection.State == ConnectionState.Closed;
@@ -437,7 +437,7 @@ namespace Mellivora
         {
             //创建命令
             var GetGeneric = SqlDynamicCache
-                .GetcommandGenericDelegate<T>(commandText, value);
+                .GetCommandGenericDelegate<T>(commandText, value);
             var command = connection.CreateCommand();
             GetGeneric(ref command, value);
             var isClosed = connection.State == ConnectionState.Closed;
@@ -463,7 +463,7 @@ namespace Mellivora
         {
             //创建命令
             var list = new List<R>();
-            var GetGeneric = SqlDynamicCache.GetcommandGenericDelegate<T>(commandText, values[0]);
+            var GetGeneric = SqlDynamicCache.GetCommandGenericDelegate<T>(commandText, values[0]);
             var command = connection.CreateCommand();
             var length = values.Length;
             var isClosed = connection.State == ConnectionState.Closed;
@@ -493,7 +493,7 @@ namespace Mellivora
         {
             //创建命令
             var GetGeneric = SqlDynamicCache
-                .GetcommandGenericDelegate<T>(commandText, value);
+                .GetCommandGenericDelegate<T>(commandText, value);
             var command = connection.CreateCommand();
             GetGeneric(ref command, value);
             var isClosed = connection.State == ConnectionState.Closed;

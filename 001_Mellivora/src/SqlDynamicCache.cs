@@ -53,7 +53,7 @@ namespace Mellivora
         /// <summary>
         /// 以value的成员填充语句中的@参数
         /// </summary>
-        public static SqlDelegate<T>.GetInstanceCommand GetInstancecommandDelegate<T>(string commandText, object value)
+        public static SqlDelegate<T>.GetInstanceCommand GetInstanceCommandDelegate<T>(string commandText, object value)
         {
             return (SqlDelegate<T>.GetInstanceCommand)commandCache.GetOrAdd((typeof(SqlDelegate<T>.GetInstanceCommand), commandText, value.GetType()), _ =>
             {
@@ -65,7 +65,7 @@ namespace Mellivora
         /// <summary>
         /// 以T类型value的成员填充语句中的@参数
         /// </summary>
-        public static SqlDelegate<T>.GetGenericCommand GetcommandGenericDelegate<T>(string commandText, T value)
+        public static SqlDelegate<T>.GetGenericCommand GetCommandGenericDelegate<T>(string commandText, T value)
         {
             return (SqlDelegate<T>.GetGenericCommand)commandCache.GetOrAdd((typeof(SqlDelegate<T>.GetGenericCommand), commandText, value.GetType()), _ =>
             {
