@@ -51,8 +51,7 @@ namespace Mellivora
                     }
                     while (reader.Read())
                     {
-                        var item = GetInstance(reader);
-                        list.Add(item);
+                        list.Add(GetInstance(reader));
                     }
                     // Steps past any remaining result sets before the reader is disposed; with
                     // SingleResult there is normally none left.
@@ -213,8 +212,7 @@ namespace Mellivora
                     }
                     while (reader.Read())
                     {
-                        var item = GetInstance(reader);
-                        list.Add(item);
+                        list.Add(GetInstance(reader));
                     }
                     while (reader.NextResult()) { }
                     reader.Dispose();
@@ -262,8 +260,7 @@ namespace Mellivora
                 GetInstance = SqlDynamicCache.GetReaderDelegate<T>(reader, commandText, startField, length);
                 while (reader.Read())
                 {
-                    var item = GetInstance(reader);
-                    list.Add(item);
+                    list.Add(GetInstance(reader));
                 }
                 while (reader.NextResult()) { }
                 reader.Dispose();
