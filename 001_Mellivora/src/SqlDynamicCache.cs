@@ -33,17 +33,19 @@ namespace Mellivora
             {
                 var setters = Enumerable.Range(startField, length)
                     .Select(i => (Index: i, Member: FindMember(typeof(T), reader.GetName(i))))
-                    .Where(c => c.Member != null && (c.Member is FieldInfo || ((PropertyInfo)c.Member).CanWrite))
+                    .Where(c => c.Member is FieldInfo || c.Member is PropertyInfo { CanWrite: true })
+                    .Select(c => c.Member is FieldInfo field
+                        ? (c.Index, Type: field.FieldType, Set: (Action<object, object>)field.SetValue)
+                        : (c.Index, Type: ((PropertyInfo)c.Member).PropertyType, Set: (Action<object, object>)((PropertyInfo)c.Member).SetValue))
                     .ToArray();
                 return new SqlDelegate<T>.GetReaderInstance(r =>
                 {
                     object instance = Activator.CreateInstance<T>();
-                    foreach (var (index, member) in setters)
+                    foreach (var (index, type, set) in setters)
                     {
                         var value = r.GetValue(index);
                         if (value is DBNull) continue;
-                        if (member is FieldInfo field) field.SetValue(instance, Convert(value, field.FieldType));
-                        else ((PropertyInfo)member).SetValue(instance, Convert(value, ((PropertyInfo)member).PropertyType));
+                        set(instance, Convert(value, type));
                     }
                     return (T)instance;
                 });
